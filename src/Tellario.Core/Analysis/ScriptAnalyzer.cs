@@ -1,0 +1,8 @@
+namespace Tellario.Core.Analysis;
+
+internal enum ScriptKind
+{
+    None,
+    PowerShellLike,
+    WindowsScriptHost
+}

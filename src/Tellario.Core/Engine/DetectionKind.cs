@@ -1,0 +1,9 @@
+namespace Tellario.Core.Engine;
+
+public enum DetectionKind
+{
+    None,
+    Signature,
+    Yara,
+    Heuristic
+}

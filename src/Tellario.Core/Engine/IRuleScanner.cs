@@ -1,0 +1,6 @@
+namespace Tellario.Core.Engine;
+
+public interface IRuleScanner
+{
+    RuleMatch Match(string path, long size);
+}

@@ -1,0 +1,8 @@
+namespace Tellario.Core.Engine;
+
+public enum Verdict
+{
+    Clean,
+    Suspicious,
+    Malware
+}

@@ -1,0 +1,10 @@
+namespace Tellario.Core.Integration;
+
+public enum AppOperation
+{
+    None,
+    RestoreQuarantined,
+    DeleteQuarantined,
+    RegisterMenuAllUsers,
+    UnregisterMenuAllUsers
+}

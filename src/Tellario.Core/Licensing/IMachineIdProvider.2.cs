@@ -1,0 +1,6 @@
+namespace Tellario.Core.Licensing;
+
+public interface IMachineIdProvider
+{
+    string GetMachineId();
+}

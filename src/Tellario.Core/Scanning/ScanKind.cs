@@ -1,0 +1,3 @@
+namespace Tellario.Core.Scanning;
+
+public enum ScanKind { Quick, Full, Custom }

@@ -1,0 +1,3 @@
+namespace Tellario.Core.Scanning;
+
+public enum ScanPhase { Enumerating, Scanning }

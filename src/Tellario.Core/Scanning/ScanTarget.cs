@@ -1,0 +1,3 @@
+namespace Tellario.Core.Scanning;
+
+public sealed record ScanTarget(string Path, int? MaxDepth, bool AllTypes = false, bool Filtered = true);

@@ -1,0 +1,8 @@
+namespace Tellario.Core.Services;
+
+public enum ProtectionState
+{
+    Ok,
+    Warning,
+    Disabled
+}

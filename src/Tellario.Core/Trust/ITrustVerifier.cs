@@ -1,0 +1,6 @@
+namespace Tellario.Core.Trust;
+
+public interface ITrustVerifier
+{
+    bool IsTrusted(string path);
+}

@@ -1,0 +1,6 @@
+namespace Tellario.Core.UI;
+
+public interface IUiDispatcher
+{
+    void Post(Action action);
+}
