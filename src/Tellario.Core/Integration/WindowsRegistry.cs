@@ -11,7 +11,7 @@ internal sealed class WindowsRegistry : IRegistry
 {
     private static RegistryKey Base(RegistryHiveKind hive)
         => RegistryKey.OpenBaseKey(
-            hive == RegistryHiveKind.CurrentUser ? RegistryHive.CurrentUser : RegistryHive.LocalMachine,
+            hive == RegistryHiveKind.User ? RegistryHive.CurrentUser : RegistryHive.LocalMachine,
             RegistryView.Registry64);
 
     public void SetString(RegistryHiveKind hive, string path, string? valueName, string value)

@@ -7,8 +7,8 @@ namespace Tellario.Core.Licensing;
 /// <summary>How the service words a server verdict for the alert box.</summary>
 internal sealed record VerifyResponse(
     VerifyOutcome Outcome,
-    string Message,
-    DateTimeOffset? ExpiresAt,
+    string? Message = null,
+    DateTimeOffset? ExpiresAt = null,
     string? Code = null);
 
 /// <summary>Licence expiry dates, which the backend writes in three different shapes in one deployment.</summary>

@@ -9,5 +9,3 @@ internal interface IFileEventSource : IDisposable
     int Start(IEnumerable<string> folders);
     void Stop();
 }
-
-internal enum FileEventKind { Changed, Created, Moved }

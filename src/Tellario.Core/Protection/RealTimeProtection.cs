@@ -4,7 +4,7 @@ using Tellario.Core.Scanning;
 
 namespace Tellario.Core.Protection;
 
-public enum FileEventKind { Created, Changed, Moved }
+public enum FileEventKind { Created, Changed, Moved, Deleted }
 
 public sealed class RealTimeOptions
 {

@@ -262,7 +262,7 @@ public sealed class ScanManager
             if (e - lastEmit > EmitInterval)
             {
                 lastEmit = e;
-                progress?.Report(new ScanProgress(ScanPhase.Enumerating, kind, sizes.Count, 0, null, 0, 0,
+                progress?.Report(new ScanProgress(ScanPhase.Collecting, kind, sizes.Count, 0, null, 0, 0,
                                                   path, e));
             }
         }

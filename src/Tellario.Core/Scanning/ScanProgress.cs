@@ -19,5 +19,5 @@ public sealed record ScanProgress(
     int Threats,
     string Current,
     double ElapsedSeconds,
-    double? Fraction,
-    double? EtaSeconds);
+    double? Fraction = null,
+    double? EtaSeconds = null);

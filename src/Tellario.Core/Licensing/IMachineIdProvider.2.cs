@@ -1,6 +1,0 @@
-namespace Tellario.Core.Licensing;
-
-public interface IMachineIdProvider
-{
-    string GetMachineId();
-}

@@ -1,3 +1,0 @@
-namespace Tellario.Core.Scanning;
-
-public enum ScanKind { Quick, Full, Custom }

@@ -1,3 +1,0 @@
-namespace Tellario.Core.Scanning;
-
-public enum ScanPhase { Enumerating, Scanning }

@@ -1,8 +1,0 @@
-namespace Tellario.Core.Services;
-
-public enum ProtectionState
-{
-    Ok,
-    Warning,
-    Disabled
-}
