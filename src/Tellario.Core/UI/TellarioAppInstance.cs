@@ -36,3 +36,105 @@ public sealed record InstanceMessage(string Command, string Argument)
 		};
 	}
 }
+
+/// <summary>
+/// Keeps Tellario to one running copy per user. The first copy owns a named mutex and listens on a named pipe of the
+/// same name; a later copy sends its request there as one line and exits.
+/// </summary>
+public sealed class TellarioAppInstance : IDisposable
+{
+	private readonly Mutex _owner;
+	private readonly string _name;
+	private readonly Action<string> _onLine;
+	private readonly CancellationTokenSource _stop = new();
+	private readonly Task _loop;
+
+	private TellarioAppInstance(Mutex owner, string name, Action<string> onLine)
+	{
+		_owner = owner;
+		_name = name;
+		_onLine = onLine;
+		_loop = Task.Run(ListenAsync);
+	}
+
+	public static string DefaultName => "Tellario.Instance." + Environment.UserName;
+
+	/// <summary>The first instance, listening for lines; null when another instance already owns the name.</summary>
+	public static TellarioAppInstance? TryStart(string name, Action<string> onLine)
+	{
+		var owner = new Mutex(false, name, out var createdNew);
+		if (!createdNew)
+		{
+			owner.Dispose();
+			return null;
+		}
+
+		return new TellarioAppInstance(owner, name, onLine);
+	}
+
+	/// <summary>Hands one line to the running instance; false when none answered within the timeout.</summary>
+	public static bool Send(string name, string line, int timeoutMs = 2000)
+	{
+		try
+		{
+			using var client = new NamedPipeClientStream(".", name, PipeDirection.Out, PipeOptions.CurrentUserOnly);
+			client.Connect(timeoutMs);
+			using var writer = new StreamWriter(client);
+			writer.WriteLine(line);
+			writer.Flush();
+			return true;
+		}
+		catch (Exception ex) when (ex is IOException or TimeoutException or UnauthorizedAccessException)
+		{
+			return false;
+		}
+	}
+
+	private async Task ListenAsync()
+	{
+		while (!_stop.IsCancellationRequested)
+		{
+			try
+			{
+				await using var server = new NamedPipeServerStream(_name, PipeDirection.In, 1, PipeTransmissionMode.Byte,
+					PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+				await server.WaitForConnectionAsync(_stop.Token).ConfigureAwait(false);
+				using var reader = new StreamReader(server);
+				while (await reader.ReadLineAsync(_stop.Token).ConfigureAwait(false) is { } line)
+				{
+					_onLine(line);
+				}
+			}
+			catch (OperationCanceledException)
+			{
+				return;
+			}
+			catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+			{
+				// A client that broke off, or a pipe that could not be opened this time: wait and listen again.
+				await Task.Delay(200).ConfigureAwait(false);
+			}
+		}
+	}
+
+	public void Dispose()
+	{
+		if (_stop.IsCancellationRequested)
+		{
+			return;
+		}
+
+		_stop.Cancel();
+		try
+		{
+			_loop.Wait(2000);
+		}
+		catch (AggregateException)
+		{
+			// The loop ended with its own error; the instance is being closed anyway.
+		}
+
+		_stop.Dispose();
+		_owner.Dispose();
+	}
+}
