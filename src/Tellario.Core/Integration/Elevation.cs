@@ -1,4 +1,4 @@
-namespace Tellario.Core.Processes;
+namespace Tellario.Core.Integration;
 
 public static class Elevation
 {
