@@ -15,6 +15,42 @@ internal sealed class FileSystemWatcherSource : IFileEventSource, IDisposable
     public event Action<string>? Overflow;
     public event Action<string, string>? Failed;
 
+    /// <summary>Watches each existing folder and its subfolders; returns how many are watched.</summary>
+    public int Start(IEnumerable<string> folders)
+    {
+        var started = 0;
+        foreach (var folder in folders)
+        {
+            if (!Directory.Exists(folder)) continue;
+
+            FileSystemWatcher? watcher = null;
+            try
+            {
+                watcher = new FileSystemWatcher(folder)
+                {
+                    IncludeSubdirectories = true,
+                    NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName
+                                   | NotifyFilters.LastWrite | NotifyFilters.Size,
+                };
+                watcher.Created += OnCreated;
+                watcher.Changed += OnChanged;
+                watcher.Renamed += OnRenamed;
+                watcher.Error += (_, e) => OnError(folder, e.GetException());
+                watcher.EnableRaisingEvents = true;
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
+            {
+                watcher?.Dispose();
+                OnError(folder, ex);
+                continue;
+            }
+
+            lock (_lock) _watchers.Add(watcher);
+            started++;
+        }
+        return started;
+    }
+
     public void Stop()
     {
         List<FileSystemWatcher> old;

@@ -42,6 +42,16 @@ public sealed class RealTimeWatcher : IDisposable
     private CancellationTokenSource? _cts;
     private volatile int _watchedFolders;
 
+    public RealTimeWatcher(
+        ScanPolicy policy,
+        Action<string> onFile,
+        Func<IReadOnlyList<string>>? folders = null,
+        RealTimeOptions? options = null)
+        : this(policy, onFile, new FileSystemWatcherSource(), folders ?? Locations.WatchedFolders,
+            options ?? new RealTimeOptions())
+    {
+    }
+
     internal RealTimeWatcher(
         ScanPolicy policy,
         Action<string> onFile,

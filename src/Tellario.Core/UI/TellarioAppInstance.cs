@@ -92,14 +92,20 @@ public sealed class TellarioAppInstance : IDisposable
 
 	private async Task ListenAsync()
 	{
+		NamedPipeServerStream? server = null;
 		while (!_stop.IsCancellationRequested)
 		{
+			NamedPipeServerStream? connected = null;
 			try
 			{
-				await using var server = new NamedPipeServerStream(_name, PipeDirection.In, 1, PipeTransmissionMode.Byte,
-					PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+				server ??= CreateServer();
 				await server.WaitForConnectionAsync(_stop.Token).ConfigureAwait(false);
-				using var reader = new StreamReader(server);
+				// The next server is up before this one closes, so the name never stops listening (on Unix a client
+				// queued on a closing socket would be dropped).
+				connected = server;
+				server = null;
+				server = CreateServer();
+				using var reader = new StreamReader(connected);
 				while (await reader.ReadLineAsync(_stop.Token).ConfigureAwait(false) is { } line)
 				{
 					_onLine(line);
@@ -107,14 +113,31 @@ public sealed class TellarioAppInstance : IDisposable
 			}
 			catch (OperationCanceledException)
 			{
-				return;
+				break;
 			}
 			catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
 			{
-				// A client that broke off, or a pipe that could not be opened this time: wait and listen again.
+				// A client that broke off, or a pipe that could not be opened this time: listen again shortly.
+				if (connected is null)
+				{
+					server?.Dispose();
+					server = null;
+				}
 				await Task.Delay(200).ConfigureAwait(false);
 			}
+			finally
+			{
+				connected?.Dispose();
+			}
 		}
+
+		server?.Dispose();
+	}
+
+	private NamedPipeServerStream CreateServer()
+	{
+		return new NamedPipeServerStream(_name, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances,
+			PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
 	}
 
 	public void Dispose()
