@@ -22,13 +22,16 @@ public static class JsonStore
     }
 
     /// <summary>Writes a temp file beside the target, then replaces the target with it.</summary>
-    public static void WriteAtomic<T>(string path, T value)
+    public static void WriteAtomic<T>(string path, T value) => WriteBytesAtomic(path, JsonSerializer.SerializeToUtf8Bytes(value, Options));
+
+    /// <summary>Writes a temp file beside the target, then replaces the target with it.</summary>
+    public static void WriteBytesAtomic(string path, byte[] content)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         string temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try
         {
-            File.WriteAllBytes(temp, JsonSerializer.SerializeToUtf8Bytes(value, Options));
+            File.WriteAllBytes(temp, content);
             File.Move(temp, path, overwrite: true);
         }
         finally

@@ -26,7 +26,6 @@ public sealed class Updater : IDisposable
     private readonly object _lock = new();
 
     private DateTimeOffset _signatureBackoff = DateTimeOffset.MinValue;
-    private DateTimeOffset _appBackoff = DateTimeOffset.MinValue;
     private string _lastSignatureCheck = "";
     private CancellationTokenSource? _cts;
     private Task? _loop;
@@ -136,14 +135,14 @@ public sealed class Updater : IDisposable
             SignatureDatabase.Parse(stream);
         }
 
-        WriteAtomic(_paths.SignaturesFile, body);
+        JsonStore.WriteBytesAtomic(_paths.SignaturesFile, body);
         if (!_engine.TryReloadSignatures(_paths.SignaturesFile, out string error))
         {
             throw new InvalidDataException(error);
         }
         foreach ((string file, string text) in rules)
         {
-            WriteAtomic(Path.Combine(_paths.RulesDir, file), Encoding.UTF8.GetBytes(text));
+            JsonStore.WriteBytesAtomic(Path.Combine(_paths.RulesDir, file), Encoding.UTF8.GetBytes(text));
         }
 
         SignaturesUpdated?.Invoke(version);
@@ -152,12 +151,6 @@ public sealed class Updater : IDisposable
 
     public async Task<UpdateResult> CheckAppUpdateAsync(bool force, CancellationToken ct = default)
     {
-        if (!force && Waiting(_appBackoff) is { } backoff)
-        {
-            return backoff;
-        }
-
-        UpdateResult result;
         try
         {
             byte[] body = await FetchAsync(_options.VersionUrl, ct).ConfigureAwait(false);
@@ -172,7 +165,7 @@ public sealed class Updater : IDisposable
             }
             if (published <= Version.Parse(AppVersion.Current))
             {
-                result = new UpdateResult(UpdateOutcome.Current, $"Tellario {AppVersion.Current} is the newest version.");
+                return new UpdateResult(UpdateOutcome.Current, $"Tellario {AppVersion.Current} is the newest version.");
             }
             else if (Text("url").Length == 0 || Text("sha256").Length == 0)
             {
@@ -181,19 +174,13 @@ public sealed class Updater : IDisposable
             else
             {
                 var info = new AppUpdateInfo(Text("version"), Text("url"), Text("sha256"), Text("release_notes"));
-                result = new UpdateResult(UpdateOutcome.Available, $"Version {info.Version} is available.", info);
+                return new UpdateResult(UpdateOutcome.Available, $"Version {info.Version} is available.", info);
             }
         }
         catch (Exception ex) when (IsFailure(ex, ct))
         {
-            result = new UpdateResult(UpdateOutcome.Error, "Could not check for a new version: " + Reason(ex));
+            return new UpdateResult(UpdateOutcome.Error, "Could not check for a new version: " + Reason(ex));
         }
-
-        lock (_lock)
-        {
-            _appBackoff = result.Outcome == UpdateOutcome.Error ? DateTimeOffset.UtcNow + _options.Backoff : DateTimeOffset.MinValue;
-        }
-        return result;
     }
 
     /// <summary>Downloads the installer into the scratch folder and returns its path once its SHA-256 (and, where a
@@ -360,23 +347,4 @@ public sealed class Updater : IDisposable
 
     private static string SafeName(string name) =>
         new string(name.Select(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '_' or '.' ? c : '_').ToArray()).TrimStart('.');
-
-    /// <summary>Writes a temp file beside the target, then replaces the target with it.</summary>
-    private static void WriteAtomic(string path, byte[] content)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
-        string temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        try
-        {
-            File.WriteAllBytes(temp, content);
-            File.Move(temp, path, overwrite: true);
-        }
-        finally
-        {
-            if (File.Exists(temp))
-            {
-                File.Delete(temp);
-            }
-        }
-    }
 }
