@@ -50,6 +50,27 @@ public sealed class FoundationsTests
     }
 
     [Fact]
+    public void Settings_start_from_defaults_on_a_corrupt_file_and_the_page_toggles_persist()
+    {
+        using var dir = new TempDir();
+        Directory.CreateDirectory(dir.Paths.DataDir);
+        File.WriteAllText(dir.Paths.SettingsFile, "{ not json");
+        var ui = new TestUi();
+        using (var core = TestCore.Create(dir))
+        {
+            var settings = new SettingsViewModel(core, ui, ui, ui);
+            Assert.True(settings.AutoQuarantineOn && settings.MinimizeToTrayOn && core.Settings.ProtectionEnabled);
+            settings.ToggleAutoQuarantineCommand.Execute(null);
+            settings.ToggleMinimizeToTrayCommand.Execute(null);
+            Assert.Equal("Turn on", settings.AutoQuarantineButtonText);
+        }
+
+        using var again = TestCore.Create(dir);
+        Assert.False(again.Settings.AutoQuarantine);
+        Assert.False(again.Settings.Get(d => d.MinimizeToTray));
+    }
+
+    [Fact]
     public void Policy_excludes_itself_and_user_files_and_folders_below_them()
     {
         string root = Path.Combine(Path.GetTempPath(), "tellario-policy");

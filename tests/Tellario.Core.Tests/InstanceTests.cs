@@ -1,4 +1,6 @@
 using System.Collections.Concurrent;
+using Tellario.Core.Integration;
+using Tellario.Core.Scanning;
 using Tellario.Core.UI;
 
 namespace Tellario.Core.Tests;
@@ -21,5 +23,22 @@ public sealed class InstanceTests
         Assert.Equal(new InstanceMessage("SCAN", "/tmp/some file"), InstanceMessage.Parse(scan));
         Assert.True(lines.TryTake(out var show, 5000));
         Assert.Equal(InstanceMessage.Show, show);
+    }
+
+    [Fact]
+    public async Task Arguments_route_to_scan_paths_minimized_and_the_restore_operation()
+    {
+        var start = AppArguments.Parse(["--scan", "/tmp/a b", "--minimized", "--delete", "not-an-id"]);
+        Assert.True(start.Minimized);
+        Assert.Equal(["/tmp/a b"], start.ScanPaths);
+        Assert.Equal(AppOperation.None, start.Operation);
+
+        using var dir = new TempDir();
+        string eicar = dir.Write("eicar.com", TempDir.Eicar);
+        using var core = TestCore.Create(dir);
+        await core.RunScanAsync(ScanKind.Custom, [dir.Files]);
+        var restored = ElevatedOperations.Run(core, AppArguments.Parse(["--restore", core.Quarantine.List()[0].Id]));
+        Assert.Equal(new OperationResult(true, "Restored to " + eicar), restored);
+        Assert.True(File.Exists(eicar));
     }
 }

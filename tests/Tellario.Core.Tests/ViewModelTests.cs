@@ -120,4 +120,18 @@ public sealed class ViewModelTests : IDisposable
         Assert.Equal("YOUR PC IS PROTECTED", _main.Dashboard.Headline);
         Assert.False(_main.Scan.QuarantineSelectedCommand.CanExecute(null));
     }
+
+    [Fact]
+    public void DashboardAsksForAnUpdateWhenTheSignaturesAreStale()
+    {
+        using var dir = new TempDir();
+        Directory.CreateDirectory(dir.Paths.DataDir);
+        File.WriteAllText(dir.Paths.SignaturesFile,
+            $$$"""{"version":"old","timestamp":"{{{DateTimeOffset.UtcNow.AddDays(-20):O}}}","hashes":{}}""");
+        using var core = TestCore.Create(dir);
+
+        var dashboard = new DashboardViewModel(core, _ui, _ => Task.CompletedTask);
+        Assert.Equal("ACTION REQUIRED", dashboard.Headline);
+        Assert.Equal(["Signature database is 20 days old - update it"], dashboard.Reasons);
+    }
 }
