@@ -75,6 +75,39 @@ public sealed class DetectionTests
         Assert.Contains("no_such_thing", core.Yara.Status);
     }
 
+    [Fact]
+    public async Task A_target_list_that_fails_while_read_leaves_the_scanner_free_for_the_next_scan()
+    {
+        using var dir = new TempDir();
+        using var core = TestCore.Create(dir);
+        dir.Write("eicar.com", TempDir.Eicar);
+        static IEnumerable<string> Unreadable() { throw new IOException("list unreadable"); yield break; }
+
+        await Assert.ThrowsAsync<IOException>(() => core.RunScanAsync(ScanKind.Custom, Unreadable()));
+
+        Assert.False(core.Scans.IsRunning);
+        Assert.Single((await core.RunScanAsync(ScanKind.Custom, [dir.Files])).Threats);
+    }
+
+    [Fact]
+    public void Rules_handed_to_the_engine_apply_to_a_file_it_cached_as_clean()
+    {
+        using var dir = new TempDir();
+        using var core = TestCore.Create(dir);
+        string notes = dir.Write("notes.txt", "xx TELLARIO-TEST-MARKER xx");
+        Assert.False(core.Engine.ScanFile(notes, cacheAllowed: true).IsThreat);
+        string rules = Path.Combine(dir.Root, "rules");
+        Directory.CreateDirectory(rules);
+        File.WriteAllText(Path.Combine(rules, "marker.yar"),
+            "rule Tellario_Marker { strings: $m = \"TELLARIO-TEST-MARKER\" condition: $m }");
+        using var scanner = new Yara.YaraRuleScanner(rules);
+        Assert.True(scanner.Reload(), scanner.Status);
+
+        core.Engine.SetRuleScanner(scanner);
+
+        Assert.Equal("Tellario_Marker", core.Engine.ScanFile(notes, cacheAllowed: true).YaraRule);
+    }
+
     private static void WriteZip(string path, params (string Name, byte[] Data)[] members)
     {
         using var zip = ZipFile.Open(path, ZipArchiveMode.Create);

@@ -109,4 +109,22 @@ public sealed class FoundationsTests
         Assert.True(summary.Total >= running.Count);
         Assert.Equal("scan", core.History.List()[0].Type);
     }
+
+    [Fact]
+    public void A_threat_named_like_a_system_process_beside_the_windows_folder_is_stopped()
+    {
+        using var dir = new TempDir();
+        string windows = Path.Combine(dir.Root, "Windows");
+        string lookalike = Path.Combine(dir.Root, "Windows2", "svchost.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(lookalike)!);
+        File.Copy("/bin/sleep", lookalike);
+        File.SetUnixFileMode(lookalike, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        using var running = System.Diagnostics.Process.Start(lookalike, "30");
+        Thread.Sleep(200);
+
+        var killed = new Processes.ProcessController(windows).TerminateForPath(lookalike);
+
+        Assert.Equal([running.Id], killed);
+        Assert.True(running.HasExited);
+    }
 }

@@ -2,6 +2,7 @@ using System.Net;
 using Tellario.Core.Infrastructure;
 using Tellario.Core.Integration;
 using Tellario.Core.Licensing;
+using Tellario.Core.Quarantine;
 using Tellario.Core.Services;
 using Tellario.Core.UI;
 
@@ -97,6 +98,14 @@ internal sealed class MemoryRegistry : IRegistry
     }
 }
 
+/// <summary>Keeps the set of files locked down, as icacls would leave them on Windows.</summary>
+internal sealed class RecordingLocker : IAclLocker
+{
+    public HashSet<string> Locked { get; } = [];
+    public bool LockDown(string path) => Locked.Add(path) || true;
+    public bool Unlock(string path) => Locked.Remove(path) || true;
+}
+
 /// <summary>The UI a host hands in: runs posted work at once, answers dialogs from the test's settings, records messages.</summary>
 public sealed class TestUi : IUiDispatcher, IDialogService, IAppControl
 {
@@ -122,7 +131,7 @@ internal static class TestCore
 {
     /// <summary>TellarioCore as the program builds it, on the temp folder's paths, loaded (seeded signatures and rules).</summary>
     public static TellarioCore Create(TempDir dir, StubHttp? http = null, Func<DateTimeOffset>? clock = null,
-        IRegistry? registry = null, string machineId = "test-machine", bool load = true)
+        IRegistry? registry = null, string machineId = "test-machine", bool load = true, IAclLocker? locker = null)
     {
         var core = TellarioCore.Create(new TellarioCoreOptions
         {
@@ -131,6 +140,7 @@ internal static class TestCore
             MachineId = new FixedMachineId(machineId),
             Clock = clock,
             Registry = registry,
+            AclLocker = locker,
             WatchedFolders = () => [dir.Files],
         });
         if (load) core.Load();

@@ -91,4 +91,26 @@ public sealed class ThreatTests
         var unknown = ElevatedOperations.Run(core, AppArguments.Parse(["--delete", id]));
         Assert.Equal(new OperationResult(false, "Quarantine item not found"), unknown);
     }
+
+    [Fact]
+    public async Task A_restore_that_cannot_move_the_file_back_says_why_and_keeps_it_locked()
+    {
+        using var dir = new TempDir();
+        string eicar = dir.Write(Path.Combine("sub", "eicar.com"), TempDir.Eicar);
+        var locker = new RecordingLocker();
+        using var core = TestCore.Create(dir, locker: locker);
+        var ui = new TestUi();
+        await core.RunScanAsync(ScanKind.Custom, [dir.Files]);
+        Directory.Delete(Path.GetDirectoryName(eicar)!);
+        File.WriteAllText(Path.GetDirectoryName(eicar)!, "a file where the folder was");
+
+        var page = new QuarantineViewModel(core, ui, ui);
+        page.SelectedItem = Assert.Single(page.Items);
+        page.RestoreCommand.Execute(null);
+
+        Assert.StartsWith("Could not restore file: ", Assert.Single(ui.Messages));
+        string stored = Assert.Single(Directory.GetFiles(core.Paths.QuarantineDir, "*.locked"));
+        Assert.Equal([stored], locker.Locked);
+        Assert.Single(core.Quarantine.List());
+    }
 }

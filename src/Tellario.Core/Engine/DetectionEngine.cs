@@ -80,7 +80,7 @@ public sealed class DetectionEngine
         try
         {
             var info = new FileInfo(path);
-            var stamp = new Stamp(info.Length, info.LastWriteTimeUtc, pro ?? _isPro(), Signatures.Current);
+            var stamp = new Stamp(info.Length, info.LastWriteTimeUtc, pro ?? _isPro(), Signatures.Current, _rules);
             if (cacheAllowed && _cache.TryGetValue(path, out var cached) && cached.Stamp == stamp)
             {
                 return cached.Result;
@@ -258,7 +258,7 @@ public sealed class DetectionEngine
         return file.ReadAtLeast(head, head.Length, throwOnEndOfStream: false) == head.Length && head.SequenceEqual(magic);
     }
 
-    private readonly record struct Stamp(long Size, DateTime Written, bool Pro, SignatureDatabase Signatures);
+    private readonly record struct Stamp(long Size, DateTime Written, bool Pro, SignatureDatabase Signatures, IRuleScanner? Rules);
 
     /// <summary>What one top-level archive has unpacked so far, across nesting.</summary>
     private sealed class Budget

@@ -85,7 +85,7 @@ public sealed class ScanPolicy
         lock (_lock) _exclusions = normalized;
     }
 
-    private static bool IsUnder(string path, string root)
+    internal static bool IsUnder(string path, string root)
     {
         if (!path.StartsWith(root, StringComparison.OrdinalIgnoreCase)) return false;
         return path.Length == root.Length

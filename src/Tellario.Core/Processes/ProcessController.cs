@@ -37,7 +37,7 @@ public sealed class ProcessController : IProcessController
         if (_ownExecutable is not null && string.Equals(target, ScanPolicy.Normalize(_ownExecutable), StringComparison.OrdinalIgnoreCase))
             return [];
         if (ProtectedProcesses.Names.Contains(name) && _systemRoot.Length > 0
-            && target.StartsWith(ScanPolicy.Normalize(_systemRoot), StringComparison.OrdinalIgnoreCase))
+            && ScanPolicy.IsUnder(target, ScanPolicy.Normalize(_systemRoot)))
             return [];
 
         var killed = new List<int>();

@@ -127,6 +127,7 @@ public sealed class QuarantineManager : IQuarantineStore
                 File.Move(file, dest);
             }
             catch (UnauthorizedAccessException ex) { _locker.LockDown(file); throw new NeedsElevationException(ex.Message, ex); }
+            catch (IOException ex) { _locker.LockDown(file); throw new QuarantineException("Could not restore file: " + ex.Message, ex); }
 
             SaveItems(LoadItems().Where(e => e.Id != id).ToList());
             return dest;
@@ -146,7 +147,7 @@ public sealed class QuarantineManager : IQuarantineStore
                 {
                     _locker.Unlock(file);
                     try { File.Delete(file); }
-                    catch (UnauthorizedAccessException ex) { throw new NeedsElevationException(ex.Message, ex); }
+                    catch (UnauthorizedAccessException ex) { _locker.LockDown(file); throw new NeedsElevationException(ex.Message, ex); }
                 }
             }
             SaveItems(LoadItems().Where(e => e.Id != id).ToList());

@@ -82,6 +82,7 @@ public sealed class ScanManager
         var pro = _isPro();
         if (kind == ScanKind.Full && !pro)
             throw new ProRequiredException("Full Scan requires Tellario Pro");
+        var pathList = paths?.ToList() ?? [];
         // single manager needs a hard guard or two concurrent runs would quarantine
         // duplicate entries.
         if (Interlocked.CompareExchange(ref _active, 1, 0) != 0)
@@ -91,7 +92,6 @@ public sealed class ScanManager
         _cts = cts;
         var summary = new ScanSummary { Kind = kind, Pro = pro };
         var clock = System.Diagnostics.Stopwatch.StartNew();
-        var pathList = paths?.ToList() ?? [];
         try
         {
             await Task.Run(() => Scan(kind, pathList, pro, progress, onThreat, summary, clock, cts.Token))

@@ -11,17 +11,26 @@ internal sealed class LibYara : IYaraBackend
     private const int CallbackContinue = 0;         // CALLBACK_CONTINUE
     private const int ScanFlags = 1 | 8;            // SCAN_FLAGS_FAST_MODE | SCAN_FLAGS_REPORT_RULES_MATCHING
     private const int ScanTimeoutSeconds = 60;
-    private const int RuleIdentifierOffset = 8;     // YR_RULE: int32 flags, int32 num_atoms, then the identifier
+    private const string ProbeRule = "tellario_layout_probe";
+
+    // YR_RULE: int32 flags, int32 num_atoms, then the identifier at 8; libyara 4.3 and later put two more int32
+    // fields before it, at 16. The constructor finds which by matching a one-rule probe.
+    private static int _ruleIdentifierOffset;
 
     // yr_initialize/yr_finalize keep a plain counter inside libyara: serialise them.
     private static readonly object InitLock = new();
     private static readonly CompilerCallback OnCompilerMessage = CompilerMessage;
     private static readonly ScanCallback OnScanMessage = ScanMessage;
+    private static readonly ScanCallback OnProbeMessage = ProbeMessage;
     private bool _disposed;
 
     public LibYara()
     {
-        lock (InitLock) Check(yr_initialize(), "yr_initialize");
+        lock (InitLock)
+        {
+            Check(yr_initialize(), "yr_initialize");
+            if (_ruleIdentifierOffset == 0) _ruleIdentifierOffset = FindRuleIdentifierOffset();
+        }
     }
 
     /// <summary>Compiles the files into one rule set, each file in its own namespace; a rule that does not compile
@@ -66,6 +75,43 @@ internal sealed class LibYara : IYaraBackend
         if (code != 0) throw new InvalidOperationException($"{call} failed (error {code})");
     }
 
+    /// <summary>Compiles a rule that matches anything, matches it and sees which offset holds its name.</summary>
+    private static int FindRuleIdentifierOffset()
+    {
+        Check(yr_compiler_create(out IntPtr compiler), "yr_compiler_create");
+        IntPtr rules;
+        try
+        {
+            Check(yr_compiler_add_string(compiler, $"rule {ProbeRule} {{ condition: true }}", null), "yr_compiler_add_string");
+            Check(yr_compiler_get_rules(compiler, out rules), "yr_compiler_get_rules");
+        }
+        finally
+        {
+            yr_compiler_destroy(compiler);
+        }
+
+        var matched = new List<IntPtr>();
+        var matchedHandle = GCHandle.Alloc(matched);
+        try
+        {
+            Check(yr_rules_scan_mem(rules, [0], 1, ScanFlags, OnProbeMessage, GCHandle.ToIntPtr(matchedHandle),
+                ScanTimeoutSeconds), "yr_rules_scan_mem");
+            // Before 4.3 the field at 16 is the tags pointer, which never points at the probe's name.
+            return matched.Count > 0 && Marshal.PtrToStringUTF8(Marshal.ReadIntPtr(matched[0], 16)) == ProbeRule ? 16 : 8;
+        }
+        finally
+        {
+            matchedHandle.Free();
+            yr_rules_destroy(rules);
+        }
+    }
+
+    private static int ProbeMessage(IntPtr context, int message, IntPtr messageData, IntPtr userData)
+    {
+        if (message == MsgRuleMatching) ((List<IntPtr>)GCHandle.FromIntPtr(userData).Target!).Add(messageData);
+        return CallbackContinue;
+    }
+
     private static void CompilerMessage(int level, IntPtr fileName, int line, IntPtr rule, IntPtr message, IntPtr userData)
     {
         if (level != ErrorLevelError) return;
@@ -78,7 +124,7 @@ internal sealed class LibYara : IYaraBackend
         if (message == MsgRuleMatching)
         {
             var hits = (List<YaraHit>)GCHandle.FromIntPtr(userData).Target!;
-            hits.Add(new YaraHit(Marshal.PtrToStringUTF8(Marshal.ReadIntPtr(messageData, RuleIdentifierOffset)) ?? ""));
+            hits.Add(new YaraHit(Marshal.PtrToStringUTF8(Marshal.ReadIntPtr(messageData, _ruleIdentifierOffset)) ?? ""));
         }
 
         return CallbackContinue;
@@ -153,6 +199,10 @@ internal sealed class LibYara : IYaraBackend
 
     [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
     private static extern int yr_rules_destroy(IntPtr rules);
+
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
+    private static extern int yr_rules_scan_mem(IntPtr rules, byte[] buffer, nuint bufferSize, int flags,
+        ScanCallback callback, IntPtr userData, int timeout);
 
     // YR_FILE_DESCRIPTOR is a HANDLE on Windows and an int elsewhere.
     [DllImport(Library, EntryPoint = "yr_rules_scan_fd", CallingConvention = CallingConvention.Cdecl)]
