@@ -1,7 +1,3 @@
-using Tellario.Core.Engine;
-using Tellario.Core.Policy;
-using Tellario.Core.Scanning;
-
 namespace Tellario.Core.Protection;
 
 public enum FileEventKind { Created, Changed, Moved, Deleted }

@@ -1,5 +1,3 @@
-using Microsoft.Win32;
-
 namespace Tellario.Core.Integration;
 
 internal interface IRegistry

@@ -1,6 +1,6 @@
 namespace Tellario.Core.Integration;
 
-/// <summary>What <see cref="IShellIntegration.UnregisterContextMenu"/> managed to remove.</summary>
+/// <summary>What <see cref="ShellIntegration.UnregisterContextMenu"/> managed to remove.</summary>
 public sealed record UnregisterResult(
     IReadOnlyList<string> Removed,
     /// <summary>Where something was there but could not be removed.</summary>
