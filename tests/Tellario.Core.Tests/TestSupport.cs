@@ -61,11 +61,11 @@ internal sealed class MemoryRegistry : IRegistry
 {
     public Dictionary<string, Dictionary<string, string>> Keys { get; } = new(StringComparer.OrdinalIgnoreCase);
 
-    private static string K(RegistryHiveKind hive, string path) => hive + "\\" + path.TrimEnd('\\');
+    private static string KeyOf(RegistryHiveKind hive, string path) => hive + "\\" + path.TrimEnd('\\');
 
     public void SetString(RegistryHiveKind hive, string path, string valueName, string value)
     {
-        string key = K(hive, path);
+        string key = KeyOf(hive, path);
         for (int i = key.IndexOf('\\'); i > 0; i = key.IndexOf('\\', i + 1))
             Keys.TryAdd(key[..i], new(StringComparer.OrdinalIgnoreCase));
         if (!Keys.TryGetValue(key, out var values)) Keys[key] = values = new(StringComparer.OrdinalIgnoreCase);
@@ -73,16 +73,16 @@ internal sealed class MemoryRegistry : IRegistry
     }
 
     public string? GetString(RegistryHiveKind hive, string path, string valueName) =>
-        Keys.TryGetValue(K(hive, path), out var values) && values.TryGetValue(valueName ?? "", out var v) ? v : null;
+        Keys.TryGetValue(KeyOf(hive, path), out var values) && values.TryGetValue(valueName ?? "", out var v) ? v : null;
 
     public bool DeleteValue(RegistryHiveKind hive, string path, string valueName) =>
-        Keys.TryGetValue(K(hive, path), out var values) && values.Remove(valueName ?? "");
+        Keys.TryGetValue(KeyOf(hive, path), out var values) && values.Remove(valueName ?? "");
 
-    public bool KeyExists(RegistryHiveKind hive, string path) => Keys.ContainsKey(K(hive, path));
+    public bool KeyExists(RegistryHiveKind hive, string path) => Keys.ContainsKey(KeyOf(hive, path));
 
     public bool DeleteKeyTree(RegistryHiveKind hive, string path)
     {
-        string key = K(hive, path);
+        string key = KeyOf(hive, path);
         var doomed = Keys.Keys.Where(k => k.Equals(key, StringComparison.OrdinalIgnoreCase)
                                           || k.StartsWith(key + "\\", StringComparison.OrdinalIgnoreCase)).ToList();
         doomed.ForEach(k => Keys.Remove(k));
@@ -91,7 +91,7 @@ internal sealed class MemoryRegistry : IRegistry
 
     public void DeleteKeyIfEmpty(RegistryHiveKind hive, string path)
     {
-        string key = K(hive, path);
+        string key = KeyOf(hive, path);
         if (Keys.TryGetValue(key, out var values) && values.Count == 0
             && !Keys.Keys.Any(k => k.StartsWith(key + "\\", StringComparison.OrdinalIgnoreCase)))
             Keys.Remove(key);

@@ -16,22 +16,22 @@ internal sealed class WindowsRegistry : IRegistry
 
     public void SetString(RegistryHiveKind hive, string path, string? valueName, string value)
     {
-        using var hive_ = Base(hive);
-        using var key = hive_.CreateSubKey(path, writable: true)!;
+        using var baseKey = Base(hive);
+        using var key = baseKey.CreateSubKey(path, writable: true)!;
         key.SetValue(valueName ?? "", value, RegistryValueKind.String);
     }
 
     public string? GetString(RegistryHiveKind hive, string path, string? valueName)
     {
-        using var hive_ = Base(hive);
-        using var key = hive_.OpenSubKey(path);
+        using var baseKey = Base(hive);
+        using var key = baseKey.OpenSubKey(path);
         return key?.GetValue(valueName ?? "") as string;
     }
 
     public bool DeleteValue(RegistryHiveKind hive, string path, string? valueName)
     {
-        using var hive_ = Base(hive);
-        using var key = hive_.OpenSubKey(path, writable: true);
+        using var baseKey = Base(hive);
+        using var key = baseKey.OpenSubKey(path, writable: true);
         if (key is null || key.GetValue(valueName) is null) return false;
         key.DeleteValue(valueName);
         return true;
@@ -39,16 +39,16 @@ internal sealed class WindowsRegistry : IRegistry
 
     public bool KeyExists(RegistryHiveKind hive, string path)
     {
-        using var hive_ = Base(hive);
-        using var key = hive_.OpenSubKey(path);
+        using var baseKey = Base(hive);
+        using var key = baseKey.OpenSubKey(path);
         return key is not null;
     }
 
     public bool DeleteKeyTree(RegistryHiveKind hive, string path)
     {
         if (!KeyExists(hive, path)) return false;
-        using var hive_ = Base(hive);
-        hive_.DeleteSubKeyTree(path, throwOnMissingSubKey: false);
+        using var baseKey = Base(hive);
+        baseKey.DeleteSubKeyTree(path, throwOnMissingSubKey: false);
         return true;
     }
 
@@ -57,12 +57,12 @@ internal sealed class WindowsRegistry : IRegistry
     {
         try
         {
-            using var hive_ = Base(hive);
-            using (var key = hive_.OpenSubKey(path))
+            using var baseKey = Base(hive);
+            using (var key = baseKey.OpenSubKey(path))
             {
                 if (key is null || key.SubKeyCount != 0 || key.ValueCount != 0) return;
             }
-            hive_.DeleteSubKey(path, throwOnMissingSubKey: false);
+            baseKey.DeleteSubKey(path, throwOnMissingSubKey: false);
         }
         catch (Exception ex) when (ex is InvalidOperationException or UnauthorizedAccessException
                                       or System.Security.SecurityException or ArgumentException or IOException)

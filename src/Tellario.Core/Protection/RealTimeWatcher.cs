@@ -241,8 +241,7 @@ public sealed class RealTimeWatcher : IDisposable
         {
             var info = new FileInfo(path);
             if (!info.Exists) return;
-            var tmStamp = info.LastWriteTimeUtc;
-            snapshot = (tmStamp.Ticks, info.Length);
+            snapshot = (info.LastWriteTimeUtc.Ticks, info.Length);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -256,8 +255,7 @@ public sealed class RealTimeWatcher : IDisposable
         try
         {
             var info = new FileInfo(path);
-            var tmStamp = info.LastWriteTimeUtc;
-            _seen[key] = (tmStamp.Ticks, info.Length);
+            _seen[key] = (info.LastWriteTimeUtc.Ticks, info.Length);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

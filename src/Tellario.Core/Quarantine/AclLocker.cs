@@ -12,9 +12,9 @@ public sealed class IcaclsAclLocker : IAclLocker
 {
     public bool LockDown(string path)
     {
-        bool ok = Run(path, "/inheritance:r", "/grant:r", "*S-1-5-18:(F)", "*S-1-5-32-544:(F)");
-        bool deny = Run(path, "/deny", "*S-1-1-0:(X)");
-        return ok && deny;
+        bool granted = Run(path, "/inheritance:r", "/grant:r", "*S-1-5-18:(F)", "*S-1-5-32-544:(F)");
+        bool denied = Run(path, "/deny", "*S-1-1-0:(X)");
+        return granted && denied;
     }
 
     public bool Unlock(string path) => Run(path, "/reset");

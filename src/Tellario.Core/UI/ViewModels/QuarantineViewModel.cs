@@ -89,11 +89,11 @@ public sealed class QuarantineViewModel : PageViewModel
             var restoredTo = _store.Restore(item.Id);
             Record(item, "restored");
 
-            var addException = _dialogs.Confirm(
+            var addExclusion = _dialogs.Confirm(
                 "Exclude from future scans?",
                 $"The file was restored to:{Environment.NewLine}{restoredTo}{Environment.NewLine}{Environment.NewLine}" +
                 "Add it to the exclusion list so Tellario does not flag it again?");
-            if (addException)
+            if (addExclusion)
             {
                 _core.Policy.AddExclusion(restoredTo);
             }
