@@ -257,7 +257,7 @@ internal sealed class PeImage
         foreach (var s in Sections)
         {
             long size = Math.Max(s.VirtualSize, s.SizeOfRawData);
-            if (rva >= s.VirtualAddress && rva < (long)s.VirtualAddress + size)
+            if (rva >= s.VirtualAddress && rva < s.VirtualAddress + size)
             {
                 long off = s.PointerToRawData + (rva - s.VirtualAddress);
                 return off < d.Length ? off : -1;

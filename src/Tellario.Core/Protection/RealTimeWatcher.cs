@@ -10,8 +10,8 @@ namespace Tellario.Core.Protection;
 /// </summary>
 public sealed class RealTimeWatcher : IDisposable
 {
-    private const FileAttributes RecallOnOpen = (FileAttributes)0x40000;
-    private const FileAttributes RecallOnDataAccess = (FileAttributes)0x400000;
+    internal const FileAttributes RecallOnOpen = (FileAttributes)0x40000;
+    internal const FileAttributes RecallOnDataAccess = (FileAttributes)0x400000;
 
     private static readonly string[] SkipSuffixes = [".crdownload", ".part", ".partial", ".download"];
 

@@ -4,6 +4,7 @@ using Tellario.Core.Infrastructure;
 using Tellario.Core.Engine;
 using Tellario.Core.Policy;
 using Tellario.Core.Processes;
+using Tellario.Core.Protection;
 
 namespace Tellario.Core.Scanning;
 
@@ -34,8 +35,7 @@ public sealed class ScanManager
         RecurseSubdirectories = false,
         ReturnSpecialDirectories = false,
         AttributesToSkip = FileAttributes.ReparsePoint | FileAttributes.Offline
-                           | (FileAttributes)0x00040000   // recall on open
-                           | (FileAttributes)0x00400000,  // recall on data access
+                           | RealTimeWatcher.RecallOnOpen | RealTimeWatcher.RecallOnDataAccess,
     };
 
     private readonly DetectionEngine _engine;

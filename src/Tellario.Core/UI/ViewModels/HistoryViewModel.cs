@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Windows.Input;
+using Tellario.Core.History;
 
 namespace Tellario.Core.UI.ViewModels;
 
@@ -51,7 +52,7 @@ public sealed class HistoryViewModel : PageViewModel
         Items.Clear();
         foreach (var entry in _core.History.List())
         {
-            var isScan = entry.Type == "scan";
+            var isScan = entry.Type == HistoryEntry.ScanType;
             if (_filter == HistoryFilter.Scans && !isScan) continue;
             if (_filter == HistoryFilter.Detections && isScan) continue;
 

@@ -134,7 +134,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         _ui.Post(() =>
         {
             ShowWindowRequested?.Invoke();
-            if (message.Command == "SCAN")
+            if (message.Command == InstanceMessage.Scan)
             {
                 _ = StartScanAsync(ScanKind.Custom, new[] { message.Argument });
             }
