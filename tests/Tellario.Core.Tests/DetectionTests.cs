@@ -81,9 +81,9 @@ public sealed class DetectionTests
         using var dir = new TempDir();
         using var core = TestCore.Create(dir);
         dir.Write("eicar.com", TempDir.Eicar);
-        static IEnumerable<string> Unreadable() { throw new IOException("list unreadable"); yield break; }
+        var unreadable = Enumerable.Range(0, 1).Select<int, string>(_ => throw new IOException("list unreadable"));
 
-        await Assert.ThrowsAsync<IOException>(() => core.RunScanAsync(ScanKind.Custom, Unreadable()));
+        await Assert.ThrowsAsync<IOException>(() => core.RunScanAsync(ScanKind.Custom, unreadable));
 
         Assert.False(core.Scans.IsRunning);
         Assert.Single((await core.RunScanAsync(ScanKind.Custom, [dir.Files])).Threats);
